@@ -321,7 +321,25 @@ namespace SingleTask
         /// </summary>
         public Task CopyTask(Task copyTask)
         {
-            return null;
+            // The copy is read back from the original's XML, so it has the same settings and
+            // programs, and a file of its own
+            StringWriter text = new StringWriter();
+            XmlTextWriter writer = new XmlTextWriter(text);
+            copyTask.ToXML(writer);
+            writer.Flush();
+            XmlDocument xmlTask = new XmlDocument();
+            xmlTask.LoadXml(text.ToString());
+            Task task = new Task(xmlTask);
+            task.SystemProfileInstance = this.SystemProfileInstance;
+            // Named so that its shortcuts do not replace those of another task
+            task.Name = "Copy of " + copyTask.Name;
+            for (int copy = 2; this.m_TaskList.Exists(delegate(Task other) { return other.Name == task.Name; }); copy++)
+            {
+                task.Name = "Copy (" + copy + ") of " + copyTask.Name;
+            }
+            this.m_TaskList.Add(task);
+            task.Save();
+            return task;
         }
 
         /// <summary>

@@ -634,8 +634,8 @@ namespace SingleTask
         {
             List<string> locationPaths = new List<string>();
 
-            string startMenuPath = Environment.GetFolderPath(
-                    Environment.SpecialFolder.StartMenu);
+            // The same Start Menu that CreateShortcuts and the pinning compare with
+            string startMenuPath = SingleTaskModel.StartMenuPath;
 
             string quickLaunchPath = Environment.GetFolderPath(
                     Environment.SpecialFolder.ApplicationData) +

@@ -623,7 +623,9 @@ namespace SingleTask
                     result = System.IO.Path.GetFileName(sc.Path);
 
                 }
-                else
+                // A name without an extension has no file type to look up; Mono's registry
+                // throws on the key "\OpenWithProgIDs" where Windows finds none.
+                else if (ext.Length > 0)
                 {
                     // Not an executable or shortcut: HKCR\<ext>\OpenWithProgIDs gives a program
                     // ID, and that ID's Shell\Open\Command gives the command line of the program

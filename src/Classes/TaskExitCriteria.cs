@@ -1,0 +1,10 @@
+namespace SingleTask.Classes
+{
+    /// <summary>
+    /// When a launched task counts as finished
+    /// </summary>
+    public enum TaskExitCriteria
+    {
+        WaitParentExit
+    }
+}
