@@ -19,7 +19,9 @@ namespace SingleTask.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "SingleTask.Tests." + Guid.NewGuid().ToString("N"));
         public static readonly string[] LinkFolders;
-        const string ScriptLoop = "echo $$ > \"$0.pid\"\nwhile true; do sleep 0.2; done\n";
+        // It waits on a FIFO of its own, with no child processes that come and go while the tests
+        // list the session's processes
+        const string ScriptLoop = "mkfifo \"$0.fifo\"\necho $$ > \"$0.pid\"\nread line <> \"$0.fifo\"\n";
 
         static Profile()
         {
