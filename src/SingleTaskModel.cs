@@ -383,7 +383,17 @@ namespace SingleTask
             foreach(int id in lProc)
             {
                 Process process=Process.GetCurrentProcess();
-                Process proc=Process.GetProcessById(id);
+                Process proc;
+                try
+                {
+                    proc=Process.GetProcessById(id);
+                }
+                catch (ArgumentException)
+                {
+                    // The process ended after the list was taken
+                    Program.Log.Debug("Skipping ended PID " + id);
+                    continue;
+                }
                 BrowseObject obj = new BrowseObject(proc);
                 // Ignore ourselves from the list, as well as *any* process which
                 // is in the list of ignores

@@ -13,18 +13,27 @@ namespace SingleTask.Tests
     public class Win32Tests
     {
         [Fact]
-        public void RunningPrograms_ListTheSessionsScriptWithItsCommandLine_AndNotAnotherSessions()
+        public void RunningPrograms_ListTheSessionsScriptWithItsCommandLine_AndNotAnotherSessions_WhileProcessesEnd()
         {
             string folder = Profile.Folder("running");
             string mine = Profile.Script(folder, "mine.sh");
             string other = Profile.Script(folder, "other.sh");
+            // Its children end all the time, also while the list is being read
+            string churn = Profile.Script(folder, "churn.sh", "echo $$ > \"$0.pid\"\nwhile true; do sleep 0.05 & sleep 0.01; done\n");
             Process minePs = Profile.Start(mine, "--first second");
+            Process churnPs = Profile.Start(churn, string.Empty);
             Profile.Start("setsid", "\"" + other + "\"");
             int otherPid = Profile.WaitForPid(other);
             Profile.WaitForPid(mine);
+            Profile.WaitForPid(churn);
             try
             {
-                List<BrowseObject> programs = Profile.Model.EnumerateRunningPrograms();
+                // Listed a few times, so that a child of churn.sh ends during one of them
+                List<BrowseObject> programs = null;
+                for (int listing = 0; listing < 3; listing++)
+                {
+                    programs = Profile.Model.EnumerateRunningPrograms();
+                }
 
                 BrowseObject entry = programs.Find(program => program.CommandLine == " " + mine + " --first second");
                 Assert.NotNull(entry);
@@ -35,6 +44,7 @@ namespace SingleTask.Tests
             finally
             {
                 minePs.Kill();
+                churnPs.Kill();
                 Profile.Kill(otherPid);
             }
         }
