@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Security.Principal;
 using System.Xml;
 
@@ -25,7 +24,7 @@ namespace SingleTask.Classes
 
         public SystemProfile()
         {
-            string file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), PROFILE_FILE);
+            string file = Path.Combine(Path.GetDirectoryName(Task.CurrentExePath), PROFILE_FILE);
             Program.Log.Debug("Loading system profile " + file);
             m_Profile.Load(file);
             foreach (XmlNode node in m_Profile.SelectNodes(sessionProcessesXPath))
