@@ -189,9 +189,9 @@ namespace SingleTask
                 writer.Write(SW_SHOWNORMAL);
                 writer.Write(new byte[12]);
                 WriteLinkInfo(writer);
-                WriteString(writer, HAS_WORKING_DIR, flags, m_WorkingDirectory);
-                WriteString(writer, HAS_ARGUMENTS, flags, m_Arguments);
-                WriteString(writer, HAS_ICON_LOCATION, flags, m_IconPath);
+                WriteString(writer, m_WorkingDirectory);
+                WriteString(writer, m_Arguments);
+                WriteString(writer, m_IconPath);
                 // Terminal block of the extra data
                 writer.Write(0);
             }
@@ -226,9 +226,12 @@ namespace SingleTask
             writer.Write((short)0);
         }
 
-        private static void WriteString(BinaryWriter writer, int flag, int flags, string value)
+        /// <summary>
+        /// A string that is set, as the flags that Save sets for it say
+        /// </summary>
+        private static void WriteString(BinaryWriter writer, string value)
         {
-            if ((flags & flag) != 0)
+            if (value.Length > 0)
             {
                 writer.Write((ushort)value.Length);
                 writer.Write(Encoding.Unicode.GetBytes(value));
