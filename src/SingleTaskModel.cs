@@ -380,6 +380,7 @@ namespace SingleTask
             Process currentProcess = Process.GetCurrentProcess();
             // go through all the process
             List<int>lProc=Win32.EnumerateUserProcesses(currentProcess.SessionId);
+            currentProcess.Dispose();
             foreach(int id in lProc)
             {
                 Process process=Process.GetCurrentProcess();
@@ -392,6 +393,7 @@ namespace SingleTask
                 {
                     // The process ended after the list was taken
                     Program.Log.Debug("Skipping ended PID " + id);
+                    process.Dispose();
                     continue;
                 }
                 BrowseObject obj = new BrowseObject(proc);
@@ -405,12 +407,16 @@ namespace SingleTask
                     if (!this.SystemProfileInstance.SessionHash.ContainsKey(Path.GetFileName(obj.Path.TrimStart('"').TrimEnd('"').ToLower())))
                     {
                         processList.Add(obj);
+                        proc.Dispose();
+                        process.Dispose();
                         continue;
                     }
                 }
                 // Reached for this process, for processes with no path, and for names found in
                 // SessionHash.
                 Program.Log.Debug("Skipping PID " + proc.Id);
+                proc.Dispose();
+                process.Dispose();
             }
             return processList;
         }

@@ -465,6 +465,7 @@ namespace SingleTask
             catch (Exception ex)
             {
                 Program.Log.Error("Error saving task " + Name, ex);
+                throw;
             } 
             finally
             {
@@ -534,8 +535,8 @@ namespace SingleTask
 
             Program.Log.Debug("Adding or deleting task shortcut for task " + Name + " to/from " + newLocation);
 
-            // Directory.GetFiles throws if the folder does not exist. In Save that exception is
-            // caught and logged, and any shortcuts not yet handled are skipped.
+            // Directory.GetFiles throws if the folder does not exist. Save logs that exception and
+            // throws it on to its caller, and any shortcuts not yet handled are skipped.
             string[] files = Directory.GetFiles(location, "*.lnk");
 
             foreach (string file in files)

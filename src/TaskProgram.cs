@@ -87,7 +87,7 @@ namespace SingleTask
 
                     int loops = 0;
                     bool forceKill = false;
-                    while (!proc.HasExited || forceKill )
+                    while (!proc.HasExited && !forceKill )
                     {
                         loops++;
 
@@ -348,7 +348,7 @@ namespace SingleTask
             }
             catch (Exception ex)
             {
-                Program.Log.Error("Error starting program " + Name);
+                Program.Log.Error("Error starting program " + Name, ex);
             }
         }
 
@@ -382,6 +382,7 @@ namespace SingleTask
                     {
                         Process proc = Process.GetProcessById(pid);
                         TaskProgram tp = new TaskProgram(proc);
+                        proc.Dispose();
                         // The overloaded == ends in Equals, so this matches by executable file
                         // name, not by PID or full path.
                         if (tp == this)
@@ -640,7 +641,7 @@ namespace SingleTask
                         foreach (string id in openWithKeys.GetValueNames())
                         {
                             // avoid the default one that exist, the real ID is underneath
-                            if (id != "(Default)")
+                            if (id != string.Empty)
                             {
                                 progID = id;
                                 break;
@@ -651,7 +652,9 @@ namespace SingleTask
                         RegistryKey keyClasses = Registry.ClassesRoot.OpenSubKey(progID, false);
                         if (keyClasses != null)
                         {
-                            string execPath = keyClasses.Name.Replace("HKEY_CLASSES_ROOT", "")
+                            // The backslash after the root goes too: Windows skips it under
+                            // HKEY_CLASSES_ROOT, Mono's registry throws on it.
+                            string execPath = keyClasses.Name.Replace("HKEY_CLASSES_ROOT\\", "")
                                 + "\\Shell\\Open\\Command";
 
                             RegistryKey openKey = Registry.ClassesRoot.OpenSubKey(execPath, false);
@@ -665,7 +668,9 @@ namespace SingleTask
                             if (openKey != null)
                             {
                                 fullExecPath = openKey.GetValue("").ToString();
+                                openKey.Close();
                             }
+                            keyClasses.Close();
                         }
 
                         if (fullExecPath.Length > 0)
@@ -692,7 +697,7 @@ namespace SingleTask
 
                             result = System.IO.Path.GetFileName( cmd );
                         }
-
+                        openWithKeys.Close();
                     }
 
                 }

@@ -54,6 +54,10 @@ namespace SingleTask
                     // The process ended while it was looked at
                     Program.Log.Debug("Skipping process " + process.Id + ": " + ex.Message);
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
             return processIds;
         }

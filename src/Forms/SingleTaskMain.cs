@@ -30,7 +30,14 @@ namespace SingleTask.Forms
         /// </summary>
         public void AddTask()
         {
-            SingleTaskModel.Singleton.AddTask();
+            try
+            {
+                SingleTaskModel.Singleton.AddTask();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Could not save the new task: " + ex.Message, this.Text);
+            }
             this.RefreshTasks();
         }
 
@@ -66,7 +73,14 @@ namespace SingleTask.Forms
 
         private void btnCopy_Click(object sender, EventArgs e)
         {
-            SingleTaskModel.Singleton.CopyTask(this.SelectedTask);
+            try
+            {
+                SingleTaskModel.Singleton.CopyTask(this.SelectedTask);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Could not save the copy of " + this.SelectedTask.Name + ": " + ex.Message, this.Text);
+            }
             this.RefreshTasks();
         }
         #endregion Event Handlers

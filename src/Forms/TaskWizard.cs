@@ -107,18 +107,25 @@ namespace SingleTask.Forms
 
         private void btnFinish_Click(object sender, EventArgs e)
         {
-            Task task = SingleTaskModel.Singleton.AddTask();
-            task.Name = this.txtName.Text;
-            this.AddCheckedPrograms(task, this.tvPrograms.Nodes);
-            task.Desktop = this.chkDesktop.Checked;
-            task.StartMenu = this.chkStartMenu.Checked;
-            task.QuickLaunch = this.chkQuickLaunch.Checked;
-            task.IsHighPriority = this.chkHighPriority.Checked;
-            if (task.TaskPrograms.Count > 0)
+            try
             {
-                task.SetIcon(task.TaskPrograms[0].Path);
+                Task task = SingleTaskModel.Singleton.AddTask();
+                task.Name = this.txtName.Text;
+                this.AddCheckedPrograms(task, this.tvPrograms.Nodes);
+                task.Desktop = this.chkDesktop.Checked;
+                task.StartMenu = this.chkStartMenu.Checked;
+                task.QuickLaunch = this.chkQuickLaunch.Checked;
+                task.IsHighPriority = this.chkHighPriority.Checked;
+                if (task.TaskPrograms.Count > 0)
+                {
+                    task.SetIcon(task.TaskPrograms[0].Path);
+                }
+                task.Save();
             }
-            task.Save();
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Could not save " + this.txtName.Text + ": " + ex.Message, this.Text);
+            }
             this.DialogResult = DialogResult.OK;
             this.Close();
         }

@@ -29,6 +29,8 @@ namespace SingleTask.Tests
             AppDomain.CurrentDomain.DomainUnload += delegate { Directory.Delete(Root, true); };
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "Desktop"));
+            // Mono keeps HKEY_CLASSES_ROOT under /etc/mono/registry, which only root may write
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             LinkFolders = new[] { SingleTaskModel.DesktopPath, SingleTaskModel.StartMenuPath, SingleTaskModel.QuickLaunchPath };
             foreach (string folder in LinkFolders)
             {

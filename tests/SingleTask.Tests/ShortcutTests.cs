@@ -48,6 +48,16 @@ namespace SingleTask.Tests
         }
 
         [Fact]
+        public void Save_ThrowsWhenTheTaskFileCannotBeWritten()
+        {
+            string missing = Path.Combine(Profile.Root, "missing", "missing.tsk");
+            Task task = new Task();
+            task.FileName = missing;
+
+            Assert.Throws<DirectoryNotFoundException>(() => task.Save());
+        }
+
+        [Fact]
         public void RemoveTask_DeletesItsLinksItsPinAndItsFile()
         {
             Task task = Profile.Model.AddTask();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 using SingleTask.Classes;
 using Xunit;
 
@@ -110,6 +111,26 @@ namespace SingleTask.Tests
             process.Kill();
             process.WaitForExit();
             Assert.False(program.IsRunning);
+        }
+
+        [Fact]
+        public void ADocument_ComparesAsTheProgramThatItsTypeOpensWith()
+        {
+            string extension = ".doc" + Guid.NewGuid().ToString("N");
+            string progID = "Editor" + Guid.NewGuid().ToString("N");
+            string document = Path.Combine(Profile.Folder("document"), "notes" + extension);
+            using (RegistryKey openWith = Registry.ClassesRoot.CreateSubKey(extension + "\\OpenWithProgIDs"))
+            {
+                // The default value comes first; the program ID is the value under it
+                openWith.SetValue(string.Empty, "default");
+                openWith.SetValue(progID, string.Empty);
+            }
+            using (RegistryKey command = Registry.ClassesRoot.CreateSubKey(progID + "\\Shell\\Open\\Command"))
+            {
+                command.SetValue(string.Empty, "\"/opt/Editor/Edit.exe\" \"%1\"");
+            }
+
+            Assert.Equal("edit.exe", new TaskProgram("notes", document).CompareName);
         }
     }
 }
