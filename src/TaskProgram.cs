@@ -376,6 +376,7 @@ namespace SingleTask
                 // Only processes in the caller's session are checked, so other users' instances
                 // never count.
                 IList<int> procList = Win32.EnumerateUserProcesses( currentProc.SessionId );
+                currentProc.Dispose();
                 foreach( int pid in procList )
                 {
                     try

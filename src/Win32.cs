@@ -39,7 +39,9 @@ namespace SingleTask
         public static List<int> EnumerateUserProcesses(int sessionId)
         {
             List<int> processIds = new List<int>();
-            int unixSession = GetUnixSession(Process.GetCurrentProcess().Id);
+            Process current = Process.GetCurrentProcess();
+            int unixSession = GetUnixSession(current.Id);
+            current.Dispose();
             foreach (Process process in Process.GetProcesses())
             {
                 try
