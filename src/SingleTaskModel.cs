@@ -427,7 +427,7 @@ namespace SingleTask
         public List<BrowseObject> EnumerateDesktop()
         {
             Program.Log.Debug("Enumerating Desktop at " + SingleTaskModel.DesktopPath);
-            return this.EnumerateFileystem(DesktopPath, 0);
+            return this.EnumerateFilesystem(DesktopPath, 0);
         }
 
         /// <summary>
@@ -436,7 +436,7 @@ namespace SingleTask
         public List<BrowseObject> EnumerateQuickLaunch()
         {
             Program.Log.Debug("Enumerating QuickLaunchPath at " + SingleTaskModel.QuickLaunchPath);
-            return this.EnumerateFileystem(QuickLaunchPath, 0);
+            return this.EnumerateFilesystem(QuickLaunchPath, 0);
         }
 
         /// <summary>
@@ -445,7 +445,7 @@ namespace SingleTask
         public List<BrowseObject> EnumerateMyDocuments()
         {
             Program.Log.Debug("Enumerating MyDocumentsPath at " + SingleTaskModel.MyDocumentsPath);
-            return this.EnumerateFileystem(MyDocumentsPath, 0);
+            return this.EnumerateFilesystem(MyDocumentsPath, 0);
         }
 
         public List<BrowseObject> EnumerateMyComputer()
@@ -463,7 +463,7 @@ namespace SingleTask
         /// <summary>
         /// Generic method to enumerate files and folders in the filesystem
         /// </summary>
-        public List<BrowseObject> EnumerateFileystem(string location, int depth)
+        public List<BrowseObject> EnumerateFilesystem(string location, int depth)
         {
             Program.Log.Debug("Enumerating filesystem at " + location + " Depth=" + depth);
             // Children created below carry a depth one greater than this location's.

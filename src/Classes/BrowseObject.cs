@@ -173,7 +173,7 @@ namespace SingleTask.Classes
             if (m_DelegateEnumerate != null) return m_DelegateEnumerate();
             return IsStartMenuDir ? 
                 SingleTaskModel.Singleton.EnumerateStartMenu(Path, Depth) :
-                SingleTaskModel.Singleton.EnumerateFileystem(Path, Depth);
+                SingleTaskModel.Singleton.EnumerateFilesystem(Path, Depth);
         }
         public Image SmallIcon
         {
