@@ -37,7 +37,7 @@ namespace SingleTask
         #endregion Properties
 
         #region Event Handlers
-        private void button1_Click(object sender, EventArgs e)
+        private void btnHelp_Click(object sender, EventArgs e)
         {
             // Each click opens another window; the field keeps only the latest.
             _helpForm = new HelpForm();
@@ -130,7 +130,7 @@ namespace SingleTask
             this.btnHelp.TabIndex = 11;
             this.btnHelp.Text = "Open Help File";
             this.btnHelp.UseVisualStyleBackColor = true;
-            this.btnHelp.Click += new EventHandler(this.button1_Click);
+            this.btnHelp.Click += new EventHandler(this.btnHelp_Click);
             // 
             // SingleTaskControl
             // 
