@@ -165,35 +165,35 @@ namespace SingleTask
             // Create our root browse objects
             this.RootBrowseObjects = new List<BrowseObject>();
             this.RootBrowseObjects.Add(new BrowseObject("Start Menu", SingleTaskModel.StartMenuPath,
-                (Image)SingleTask.Properties.Resources.folder_star_48.ToBitmap(),
-                (Image)SingleTask.Properties.Resources.folder_star_48.ToBitmap(),
+                SingleTask.Properties.Resources.folder_star_48.ToBitmap(),
+                SingleTask.Properties.Resources.folder_star_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateStartMenu)));
             this.RootBrowseObjects.Add(new BrowseObject("Quick Launch Toolbar", SingleTaskModel.QuickLaunchPath,
-                (Image)SingleTask.Properties.Resources.home_star_48.ToBitmap(), 
-                (Image)SingleTask.Properties.Resources.home_star_48.ToBitmap(),
+                SingleTask.Properties.Resources.home_star_48.ToBitmap(), 
+                SingleTask.Properties.Resources.home_star_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateQuickLaunch)));
             this.RootBrowseObjects.Add(new BrowseObject("Running Programs", "Running Programs",
-                (Image)SingleTask.Properties.Resources.windows_search_48.ToBitmap(),
-                (Image)SingleTask.Properties.Resources.windows_search_48.ToBitmap(),
+                SingleTask.Properties.Resources.windows_search_48.ToBitmap(),
+                SingleTask.Properties.Resources.windows_search_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateRunningPrograms)));
             // Admin rights are checked once, when the model is built, so the Services entry never
             // appears or disappears later in the session.
             if(SingleTask.Classes.SystemProfile.IsUserAdmin)
                 this.RootBrowseObjects.Add(new BrowseObject("Windows Services", "Windows Services",                
-                    (Image)SingleTask.Properties.Resources.system_config_48.ToBitmap(),
-                    (Image)SingleTask.Properties.Resources.system_config_48.ToBitmap(),
+                    SingleTask.Properties.Resources.system_config_48.ToBitmap(),
+                    SingleTask.Properties.Resources.system_config_48.ToBitmap(),
                     new BrowseObject.EnumerateChildren(this.EnumerateServices)));
             this.RootBrowseObjects.Add(new BrowseObject("Desktop", SingleTaskModel.DesktopPath,
-                (Image)SingleTask.Properties.Resources.window_48.ToBitmap(),
-                (Image)SingleTask.Properties.Resources.window_48.ToBitmap(),
+                SingleTask.Properties.Resources.window_48.ToBitmap(),
+                SingleTask.Properties.Resources.window_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateDesktop)));
             this.RootBrowseObjects.Add(new BrowseObject("My Documents", SingleTaskModel.MyDocumentsPath,
-                (Image)SingleTask.Properties.Resources.files_48.ToBitmap(),
-                (Image)SingleTask.Properties.Resources.files_48.ToBitmap(),
+                SingleTask.Properties.Resources.files_48.ToBitmap(),
+                SingleTask.Properties.Resources.files_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateMyDocuments)));
             this.RootBrowseObjects.Add(new BrowseObject("My Computer", "My Computer",
-                (Image)SingleTask.Properties.Resources.monitor_48.ToBitmap(),
-                (Image)SingleTask.Properties.Resources.monitor_48.ToBitmap(),
+                SingleTask.Properties.Resources.monitor_48.ToBitmap(),
+                SingleTask.Properties.Resources.monitor_48.ToBitmap(),
                 new BrowseObject.EnumerateChildren(this.EnumerateMyComputer)));
         }
         
