@@ -511,7 +511,7 @@ namespace SingleTask
             location=location.Replace(allUsersLocation, String.Empty);
             location=location.Replace(currentUserLocation, String.Empty);
             // Now, assign full path based on all user/current user
-            allUsersLocation += location;;
+            allUsersLocation += location;
             currentUserLocation += location;
             Program.Log.Debug("Enumerating Start Menus at " + allUsersLocation + " (All Users)");
             Program.Log.Debug("Enumerating Start Menus at " + currentUserLocation + " (User's Profile)");
