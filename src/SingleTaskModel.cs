@@ -383,7 +383,7 @@ namespace SingleTask
             currentProcess.Dispose();
             foreach(int id in lProc)
             {
-                Process process=Process.GetCurrentProcess();
+                Process thisProcess=Process.GetCurrentProcess();
                 Process proc;
                 try
                 {
@@ -393,13 +393,13 @@ namespace SingleTask
                 {
                     // The process ended after the list was taken
                     Program.Log.Debug("Skipping ended PID " + id);
-                    process.Dispose();
+                    thisProcess.Dispose();
                     continue;
                 }
                 BrowseObject obj = new BrowseObject(proc);
                 // Ignore ourselves from the list, as well as *any* process which
                 // is in the list of ignores
-                if (proc.Id != process.Id && !String.IsNullOrEmpty(obj.Path))
+                if (proc.Id != thisProcess.Id && !String.IsNullOrEmpty(obj.Path))
                 {
                     // The file name is stripped of quotes and lowercased before lookup. For
                     // example, "\"C:\\App\\Foo.exe\"" gives "foo.exe". SessionHash keys must
@@ -408,7 +408,7 @@ namespace SingleTask
                     {
                         processList.Add(obj);
                         proc.Dispose();
-                        process.Dispose();
+                        thisProcess.Dispose();
                         continue;
                     }
                 }
@@ -416,7 +416,7 @@ namespace SingleTask
                 // SessionHash.
                 Program.Log.Debug("Skipping PID " + proc.Id);
                 proc.Dispose();
-                process.Dispose();
+                thisProcess.Dispose();
             }
             return processList;
         }
