@@ -62,9 +62,9 @@ namespace SingleTask
         const string isWriteableXPath = @"/task/iswriteable";
         const string childTasksXPath = @"/task/task";
         const string taskProgramsXPath = @"/task/taskprogram";
-        const string showInfoPanel = @"/task/showinfopanel";
+        const string showInfoPanelXPath = @"/task/showinfopanel";
         const string serviceThresholdXPath = @"/task/servicethreshold";
-        const string taskHighPriority = @"/task/priority";
+        const string taskHighPriorityXPath = @"/task/priority";
 
         #endregion
 
@@ -242,7 +242,7 @@ namespace SingleTask
             XmlNode nodeIsWriteable = doc.SelectSingleNode(isWriteableXPath);
             IsWritable = System.Convert.ToBoolean(nodeIsWriteable.InnerText);
 
-            XmlNode nodeShowInfo = doc.SelectSingleNode(showInfoPanel);
+            XmlNode nodeShowInfo = doc.SelectSingleNode(showInfoPanelXPath);
             // Show info panel, service threshold and priority are optional, so older files keep
             // the field defaults. The elements before these are required, and a missing one fails
             // with a null reference.
@@ -260,7 +260,7 @@ namespace SingleTask
                     nodeServiceThreshold.InnerText);
             }
 
-            XmlNode nodeTaskHighPriority = doc.SelectSingleNode(taskHighPriority);
+            XmlNode nodeTaskHighPriority = doc.SelectSingleNode(taskHighPriorityXPath);
             if (nodeTaskHighPriority != null)
             {
                 IsHighPriority = System.Convert.ToBoolean(nodeTaskHighPriority.InnerText);
