@@ -384,9 +384,7 @@ namespace SingleTask
         {
             Program.Log.Debug("Getting startup list for task " + Name);
 
-            List<ITaskProgram> ignoreList = SystemProfileInstance.GetIgnoreListByThreshold(ServiceStopSetting);
-
-            return ignoreList;
+            return SystemProfileInstance.GetIgnoreListByThreshold(ServiceStopSetting);
         }
 
         #endregion
