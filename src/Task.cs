@@ -36,7 +36,7 @@ namespace SingleTask
         /// The default file name comes from the current tick count, so two tasks created in the
         /// same tick would share one file.
         /// </summary>
-        private string m_FileName = SingleTaskModel.BriratiaProfilePath + @"\" + DateTime.Now.Ticks + ".tsk";
+        private string m_FileName = SingleTaskModel.BriratiaProfilePath + @"\" + DateTime.Now.Ticks + SingleTaskModel.FILE_EXTENSION;
         private bool m_ShowInfoPanel = false;
         private bool m_AllThreadsExit = false;
         private SingleTask.Classes.ServiceStopThreshold m_ServiceStopSetting = SingleTask.Classes.ServiceStopThreshold.Moderate;
