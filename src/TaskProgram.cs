@@ -679,12 +679,12 @@ namespace SingleTask
                             // Splits on whitespace that sits outside quotes; only the first piece,
                             // the executable, is kept. For "\"C:\Program Files\Ed\ed.exe\" \"%1\""
                             // the result is ed.exe.
-                            string[] chars = Regex.Split(fullExecPath, "\\s(?=([^\"]*\"[^\"]*\"[^\"]*)*$|[^\"]*$)");
+                            string[] pieces = Regex.Split(fullExecPath, "\\s(?=([^\"]*\"[^\"]*\"[^\"]*)*$|[^\"]*$)");
                             string cmd = string.Empty;
 
-                            foreach (string s in chars)
+                            foreach (string s in pieces)
                             {
-                                if (s == chars[0])
+                                if (s == pieces[0])
                                 {
                                     cmd = s.ToString();
                                     break;
