@@ -686,7 +686,7 @@ namespace SingleTask
                             {
                                 if (s == pieces[0])
                                 {
-                                    cmd = s.ToString();
+                                    cmd = s;
                                     break;
                                 }
                             }
