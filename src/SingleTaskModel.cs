@@ -380,10 +380,8 @@ namespace SingleTask
             Process currentProcess = Process.GetCurrentProcess();
             // go through all the process
             List<int>lProc=Win32.EnumerateUserProcesses(currentProcess.SessionId);
-            currentProcess.Dispose();
             foreach(int id in lProc)
             {
-                Process thisProcess=Process.GetCurrentProcess();
                 Process proc;
                 try
                 {
@@ -393,13 +391,12 @@ namespace SingleTask
                 {
                     // The process ended after the list was taken
                     Program.Log.Debug("Skipping ended PID " + id);
-                    thisProcess.Dispose();
                     continue;
                 }
                 BrowseObject obj = new BrowseObject(proc);
                 // Ignore ourselves from the list, as well as *any* process which
                 // is in the list of ignores
-                if (proc.Id != thisProcess.Id && !String.IsNullOrEmpty(obj.Path))
+                if (proc.Id != currentProcess.Id && !String.IsNullOrEmpty(obj.Path))
                 {
                     // The file name is stripped of quotes and lowercased before lookup. For
                     // example, "\"C:\\App\\Foo.exe\"" gives "foo.exe". SessionHash keys must
@@ -408,7 +405,6 @@ namespace SingleTask
                     {
                         processList.Add(obj);
                         proc.Dispose();
-                        thisProcess.Dispose();
                         continue;
                     }
                 }
@@ -416,8 +412,8 @@ namespace SingleTask
                 // SessionHash.
                 Program.Log.Debug("Skipping PID " + proc.Id);
                 proc.Dispose();
-                thisProcess.Dispose();
             }
+            currentProcess.Dispose();
             return processList;
         }
 
